@@ -4,6 +4,7 @@
 //   --landed          the ship is not in orbit
 //   --client          this game is a client: purchases are requests to the host
 //   --off A,B         the Ship Systems config turns these refits off (ids such as AutoTurret)
+//   --no-ship-systems Ship Systems is not installed
 //
 // "/leave" leaves the terminal and "/use" comes back to it.
 using System;
@@ -22,7 +23,8 @@ if (off >= 0)
         ShipUpgradeCatalog.All.First(d => d.Id.ToString() == key).Enabled = false;
 
 // Ship Systems first, as BepInEx loads a hard dependency before the plug-in that needs it.
-Chainloader.Load(typeof(ShipSystemsPlugin), typeof(Plugin));
+if (!args.Contains("--no-ship-systems")) Chainloader.Load(typeof(ShipSystemsPlugin));
+Chainloader.Load(typeof(Plugin));
 
 var terminal = new Terminal
 {
@@ -48,7 +50,7 @@ while ((line = Console.ReadLine()) != null)
     }
     // Requests sent to the host are handed on, and its verdicts come back, between typed lines.
     string shown = terminal.screenText.text;
-    ShipCommandController.Instance.HandOnRequests();
+    ShipCommandController.Instance?.HandOnRequests();
     if (terminal.screenText.text != shown) Show(terminal);
 }
 
