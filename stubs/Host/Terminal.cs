@@ -48,7 +48,7 @@ public class Terminal : MonoBehaviour
     public TerminalNode ParsePlayerSentence()
     {
         string full = screenText.text;
-        string sentence = full.Substring(full.Length - System.Math.Min(System.Math.Max(textAdded, 0), full.Length)).Trim();
+        string sentence = full.Substring(System.Math.Max(0, full.Length - textAdded)).Trim();
         var node = ScriptableObject.CreateInstance<TerminalNode>();
         node.displayText = "The terminal does not know \"" + sentence + "\".\n\n";
         node.clearPreviousText = true;
