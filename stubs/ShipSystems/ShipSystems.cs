@@ -96,8 +96,8 @@ namespace Y4NGZCompany.ShipSystems.Layout
         public static event Action<ShipUpgradeId, int, string> RefitPurchaseResultReceived;
 
         private readonly Dictionary<ShipUpgradeId, int> _levels = new Dictionary<ShipUpgradeId, int>();
-        private readonly Queue<(ShipUpgradeId Id, int Level, Terminal Terminal)> _requests =
-            new Queue<(ShipUpgradeId, int, Terminal)>();
+        private readonly Queue<(ShipUpgradeId Id, int Level, int Cost, Terminal Terminal)> _requests =
+            new Queue<(ShipUpgradeId, int, int, Terminal)>();
 
         public static void EnsureInstance()
         {
@@ -128,8 +128,8 @@ namespace Y4NGZCompany.ShipSystems.Layout
         public ShipUpgradePurchaseResult TryPurchaseUpgradeFromTerminal(ShipUpgradeId id, int level, Terminal terminal, out int cost)
         {
             TryGetRefitPrice(id, level, out cost);
-            if (IsHost) return Purchase(id, level, terminal);
-            _requests.Enqueue((id, level, terminal));
+            if (IsHost) return Purchase(id, level, cost, terminal);
+            _requests.Enqueue((id, level, cost, terminal));
             return ShipUpgradePurchaseResult.RequestSent;
         }
 
@@ -140,20 +140,18 @@ namespace Y4NGZCompany.ShipSystems.Layout
             while (_requests.Count > 0)
             {
                 var request = _requests.Dequeue();
-                var result = Purchase(request.Id, request.Level, request.Terminal);
-                TryGetRefitPrice(request.Id, request.Level, out int cost);
+                var result = Purchase(request.Id, request.Level, request.Cost, request.Terminal);
                 RefitPurchaseResultReceived?.Invoke(request.Id, request.Level,
-                    FormatPurchaseResult(result, request.Id, cost, request.Terminal.groupCredits));
+                    FormatPurchaseResult(result, request.Id, request.Cost, request.Terminal.groupCredits));
             }
         }
 
         // The host's checks, then the purchase: credits taken, level raised.
-        private ShipUpgradePurchaseResult Purchase(ShipUpgradeId id, int level, Terminal terminal)
+        private ShipUpgradePurchaseResult Purchase(ShipUpgradeId id, int level, int price, Terminal terminal)
         {
             var result = GetUpgradeAvailability(id);
             if (result != ShipUpgradePurchaseResult.Success) return result;
             if (level != GetUpgradeLevel(id) + 1) return ShipUpgradePurchaseResult.WrongLevel;
-            TryGetRefitPrice(id, level, out int price);
             if (terminal.groupCredits < price) return ShipUpgradePurchaseResult.NotEnoughCredits;
             terminal.groupCredits -= price;
             _levels[id] = level;
