@@ -421,7 +421,7 @@ namespace TypedRefits
                 return Nodes.Make(Bridge.Format(ResultNotInOrbit, refit.Id, refit.Price, terminal.groupCredits));
             // Any other non-zero availability is a blocking result code, shown through the same
             // formatter.
-            if (refit.Availability != 0)
+            if (refit.Availability != ResultSuccess)
                 return Nodes.Make(Bridge.Format(refit.Availability, refit.Id, refit.Price, terminal.groupCredits));
             // Credits are checked here before asking; the purchase call reports its own result
             // too.
