@@ -12,8 +12,8 @@ using Y4NGZCompany.ShipSystems.Layout;
 namespace TypedRefits.Tests
 {
     // The plug-in's state is static and Harmony patches a method once a process: the plug-in is
-    // loaded once without Ship Systems (job 1's failure path), then as the start loads it, and
-    // every test types at the one terminal as the start does.
+    // loaded once without Ship Systems (the path where binding fails), then as the start loads it,
+    // and every test types at the one terminal as the start does.
     public class TerminalTests
     {
         private static readonly Terminal Terminal = new Terminal
@@ -65,7 +65,7 @@ namespace TypedRefits.Tests
         }
 
         [Fact]
-        public void Job1_WithoutShipSystemsTheErrorIsLoggedAndCommandsStayOff()
+        public void WithoutShipSystemsTheErrorIsLoggedAndCommandsStayOff()
         {
             Assert.Contains("[Error : TypedRefits] Ship Systems is not loaded.", LogWithoutShipSystems);
             Assert.Contains("Typed refit commands are off.", LogWithoutShipSystems);
@@ -74,7 +74,7 @@ namespace TypedRefits.Tests
         }
 
         [Fact]
-        public void Job2_ListShowsCreditsPricesLevelsOwnedAndTheOrbitNote()
+        public void ListShowsCreditsPricesLevelsOwnedAndTheOrbitNote()
         {
             foreach (var def in ShipUpgradeCatalog.All) def.Enabled = false;
             try { Assert.Contains("No refits are offered.", Type("refits")); }
@@ -98,7 +98,7 @@ namespace TypedRefits.Tests
         }
 
         [Fact]
-        public void Job3_RefitAsksTheQuestion()
+        public void RefitAsksTheQuestion()
         {
             string question = Type("refit auto turret");
             Assert.StartsWith("Buy AUTO TURRET I for $250?\nFires at anything", question);
@@ -107,7 +107,7 @@ namespace TypedRefits.Tests
         }
 
         [Fact]
-        public void Job3_RefitRefusesAndAsksNothing()
+        public void RefitRefusesAndAsksNothing()
         {
             Assert.StartsWith("No refit called \"hull plating\".", Type("refit hull plating"));
             Assert.StartsWith("\"scrap\" matches more than one refit:\n\n  Scrap Scanner\n  Scrap Magnet\n", Type("refit scrap"));
@@ -137,7 +137,7 @@ namespace TypedRefits.Tests
         }
 
         [Fact]
-        public void Job4_ConfirmBuysAndDenyCancels()
+        public void ConfirmBuysAndDenyCancels()
         {
             Type("refit 1");
             Assert.StartsWith("Auto Turret installed for $250. Credits left: $750.", Type("confirm"));
@@ -168,7 +168,7 @@ namespace TypedRefits.Tests
         }
 
         [Fact]
-        public void Job5_TheHostsVerdictIsShown()
+        public void TheHostsVerdictIsShown()
         {
             SendRequest("2");
             ShipCommandController.Instance.HandOnRequests();
@@ -201,7 +201,7 @@ namespace TypedRefits.Tests
         }
 
         [Fact]
-        public void Job6_LeavingTheTerminalDropsTheQuestion()
+        public void LeavingTheTerminalDropsTheQuestion()
         {
             Type("refit 1");
             Terminal.QuitTerminal();
@@ -211,7 +211,7 @@ namespace TypedRefits.Tests
         }
 
         [Fact]
-        public void Job7_OtherInputReachesTheGamesParser()
+        public void OtherInputReachesTheGamesParser()
         {
             Assert.Equal("The terminal does not know \"refitsx now\".\n\n", Type("refitsx now"));
         }
